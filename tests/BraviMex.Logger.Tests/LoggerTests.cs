@@ -1,0 +1,207 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using BraviMex.Logger.MassTransitEnricher;
+using BraviMex.Logger.MassTransitEnricher.Extensions;
+using MassTransit;
+using Microsoft.AspNetCore.Http;
+using Xunit;
+
+namespace BraviMex.Logger.Tests
+{
+    // The console, the current directory and environment variables are process-wide.
+    [Collection("Process")]
+    public class LoggerTests
+    {
+        [Fact]
+        public void Settings_come_from_the_environment_file_a_named_file_and_reach_the_console()
+        {
+            var debug = CaptureSink.Settings.Replace("Information", "Debug");
+            Environment.SetEnvironmentVariable("ASPNETCORE_ENVIRONMENT", "X");
+            try
+            {
+                using (var logger = CaptureSink.CreateLogger("", ("appsettings.json", CaptureSink.Settings), ("appsettings.X.json", debug)))
+                    logger.Debug("from X");
+                Assert.Equal("appsettings.X.json", NcLogger.AppSettingsFileName);
+                Assert.Single(CaptureSink.Events);
+
+                using (var logger = CaptureSink.CreateLogger("named.json", ("appsettings.json", CaptureSink.Settings), ("named.json", debug)))
+                    logger.Debug("from named");
+                Assert.Equal("appsettings.X.json", NcLogger.AppSettingsFileName);
+                Assert.Single(CaptureSink.Events);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ASPNETCORE_ENVIRONMENT", null);
+            }
+
+            Assert.Throws<FileNotFoundException>(() => CaptureSink.CreateLogger("", ("other.json", "{}")));
+
+            var console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                using (var logger = CaptureSink.CreateLogger())
+                    logger.Information("Hello {Name}", "you");
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Matches(new Regex(@"^\[\d\d:\d\d:\d\d INF\] Hello you$", RegexOptions.Multiline), output.ToString());
+        }
+
+        [Fact]
+        public void Here_gives_the_call_site_over_the_stack_walk()
+        {
+            using (var logger = CaptureSink.CreateLogger())
+            {
+                logger.Here().Information("here"); var line = Line(); var path = FilePath();
+
+                var logEvent = CaptureSink.Events.Single();
+                Assert.Equal(nameof(Here_gives_the_call_site_over_the_stack_walk), logEvent.Text("MethodName"));
+                Assert.Equal(nameof(Here_gives_the_call_site_over_the_stack_walk), logEvent.Text("MethodNameWithDeclaringTypeName"));
+                Assert.Equal(Path.GetFileName(path), logEvent.Text("FileName"));
+                Assert.Equal(path, logEvent.Text("FilePath"));
+                Assert.Equal(line.ToString(), logEvent.Text("FileLine"));
+            }
+        }
+
+        [Fact]
+        public void Stack_walk_gives_the_calling_method_and_thread()
+        {
+            using (var logger = CaptureSink.CreateLogger())
+            {
+                logger.Information("plain");
+
+                var logEvent = CaptureSink.Events.Single();
+                Assert.Equal(nameof(Stack_walk_gives_the_calling_method_and_thread), logEvent.Text("MethodName"));
+                Assert.Equal("LoggerTests.Stack_walk_gives_the_calling_method_and_thread", logEvent.Text("MethodNameWithDeclaringTypeName"));
+                Assert.Equal("BraviMex.Logger.Tests.LoggerTests.Stack_walk_gives_the_calling_method_and_thread", logEvent.Text("MethodNameWithDeclaringTypeFullName"));
+                Assert.Equal(Environment.CurrentManagedThreadId.ToString(), logEvent.Text("ThreadId"));
+            }
+        }
+
+        [Fact]
+        public void Validation_rules()
+        {
+            var validation = new LoggerValidation();
+            Assert.Equal(EnricherData.UnknownMethod, validation.CreateEnricherData("Run", null, null, "", 1).MethodNameWithDeclaringTypeName);
+            Assert.Equal("", validation.CreateEnricherData("Run", "", "", "", 1).MethodNameWithDeclaringTypeFullName);
+            Assert.Equal("", validation.CreateEnricherData("Run", "/src/App/Foo.cs", 0).FileLine);
+            Assert.Equal("", validation.CreateEnricherData("Run", "Worker", "App.Worker", "/src/App/Foo.cs", -1).FileLine);
+            var data = validation.CreateEnricherData("Run", "Worker", "App.Worker", "/src/App/Foo.cs", 42);
+            Assert.Equal(("Worker.Run", "Foo.cs", "42"), (data.MethodNameWithDeclaringTypeName, data.FileName, data.FileLine));
+        }
+
+        [Fact]
+        public async Task AsyncLocalStack_keeps_pushes_inside_their_flow()
+        {
+            Assert.Null(AsyncLocalStack<string>.Current);
+
+            using (AsyncLocalStack<string>.Push("outer"))
+            {
+                await PushInside();
+                Assert.Equal("outer", AsyncLocalStack<string>.Current);
+
+                var inner = AsyncLocalStack<string>.Push("inner");
+                inner.Dispose();
+                inner.Dispose();
+                Assert.Equal("outer", AsyncLocalStack<string>.Current);
+            }
+            Assert.Null(AsyncLocalStack<string>.Current);
+        }
+
+        private static async Task PushInside()
+        {
+            AsyncLocalStack<string>.Push("inside");
+            await Task.Yield();
+            Assert.Equal("inside", AsyncLocalStack<string>.Current);
+        }
+
+        public class Ping
+        {
+        }
+
+        [Fact]
+        public async Task MassTransit_ids_reach_events_only_where_the_pipe_has_the_enricher()
+        {
+            Assert.Throws<ArgumentNullException>(() => MassTransitConfigurationExtension.FromMassTransit(null));
+
+            var logger = CaptureSink.CreateLogger();
+            var consumed = new TaskCompletionSource<ConsumeContext<Ping>>();
+            var bus = Bus.Factory.CreateUsingInMemory(cfg =>
+            {
+                cfg.ReceiveEndpoint("with", e =>
+                {
+                    e.AddSerilogEnricher();
+                    e.Handler<Ping>(context =>
+                    {
+                        logger.Information("with");
+                        consumed.SetResult(context);
+                        return Task.CompletedTask;
+                    });
+                });
+                cfg.ReceiveEndpoint("without", e => e.Handler<Ping>(context =>
+                {
+                    logger.Information("without");
+                    consumed.SetResult(context);
+                    return Task.CompletedTask;
+                }));
+            });
+            await bus.StartAsync();
+            try
+            {
+                var correlationId = Guid.NewGuid();
+                var with = await bus.GetSendEndpoint(new Uri("queue:with"));
+                await with.Send(new Ping(), context => context.CorrelationId = correlationId);
+                var context = await consumed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+                var logEvent = CaptureSink.Events.Single();
+                Assert.Equal(context.MessageId.ToString(), logEvent.Text("MessageId"));
+                Assert.Equal(context.ConversationId.ToString(), logEvent.Text("ConversationId"));
+                Assert.Equal(correlationId.ToString(), logEvent.Text("CorrelationId"));
+                Assert.Equal(Guid.Empty.ToString(), logEvent.Text("RequestId"));
+
+                consumed = new TaskCompletionSource<ConsumeContext<Ping>>();
+                var without = await bus.GetSendEndpoint(new Uri("queue:without"));
+                await without.Send(new Ping(), c => c.CorrelationId = correlationId);
+                await consumed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+                logEvent = CaptureSink.Events.Last();
+                Assert.Equal("without", logEvent.MessageTemplate.Text);
+                Assert.DoesNotContain(logEvent.Properties.Keys, k => k == "MessageId" || k == "ConversationId" || k == "CorrelationId");
+            }
+            finally
+            {
+                await bus.StopAsync();
+                logger.Dispose();
+            }
+        }
+
+        [Fact]
+        public void Correlation_id_comes_from_the_x_uid_header()
+        {
+            var accessor = new HttpContextAccessor { HttpContext = new DefaultHttpContext() };
+            accessor.HttpContext.Request.Headers["x-uid"] = "abc";
+            try
+            {
+                using (var logger = CaptureSink.CreateLogger())
+                    logger.Information("request");
+                Assert.Equal("abc", CaptureSink.Events.Single().Text("CorrelationId"));
+            }
+            finally
+            {
+                accessor.HttpContext = null;
+            }
+        }
+
+        private static int Line([CallerLineNumber] int line = 0) => line;
+
+        private static string FilePath([CallerFilePath] string path = "") => path;
+    }
+}
