@@ -25,7 +25,7 @@ namespace BraviMex.Logger
 
             while (true)
             {
-                var frame = new StackFrame(level);
+                var frame = new StackFrame(level, true);
 
                 // The loop ends only here, when the walk runs past the end of the stack.
                 if (!frame.HasMethod())

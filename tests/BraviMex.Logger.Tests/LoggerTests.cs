@@ -76,13 +76,16 @@ namespace BraviMex.Logger.Tests
         {
             using (var logger = CaptureSink.CreateLogger())
             {
-                logger.Information("plain");
+                logger.Information("plain"); var line = Line();
 
                 var logEvent = CaptureSink.Events.Single();
                 Assert.Equal(nameof(Stack_walk_gives_the_calling_method_and_thread), logEvent.Text("MethodName"));
                 Assert.Equal("LoggerTests.Stack_walk_gives_the_calling_method_and_thread", logEvent.Text("MethodNameWithDeclaringTypeName"));
                 Assert.Equal("BraviMex.Logger.Tests.LoggerTests.Stack_walk_gives_the_calling_method_and_thread", logEvent.Text("MethodNameWithDeclaringTypeFullName"));
                 Assert.Equal(Environment.CurrentManagedThreadId.ToString(), logEvent.Text("ThreadId"));
+                Assert.Equal(Path.GetFileName(FilePath()), logEvent.Text("FileName"));
+                Assert.EndsWith(Path.GetFileName(FilePath()), logEvent.Text("FilePath"));
+                Assert.Equal(line.ToString(), logEvent.Text("FileLine"));
             }
         }
 
