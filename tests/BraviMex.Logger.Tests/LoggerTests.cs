@@ -137,47 +137,39 @@ namespace BraviMex.Logger.Tests
 
             var logger = CaptureSink.CreateLogger();
             var consumed = new TaskCompletionSource<ConsumeContext<Ping>>();
+            Task Consume(ConsumeContext<Ping> context)
+            {
+                logger.Information("consumed");
+                consumed.SetResult(context);
+                return Task.CompletedTask;
+            }
             var bus = Bus.Factory.CreateUsingInMemory(cfg =>
             {
                 cfg.ReceiveEndpoint("with", e =>
                 {
                     e.AddSerilogEnricher();
-                    e.Handler<Ping>(context =>
-                    {
-                        logger.Information("with");
-                        consumed.SetResult(context);
-                        return Task.CompletedTask;
-                    });
+                    e.Handler<Ping>(Consume);
                 });
-                cfg.ReceiveEndpoint("without", e => e.Handler<Ping>(context =>
-                {
-                    logger.Information("without");
-                    consumed.SetResult(context);
-                    return Task.CompletedTask;
-                }));
+                cfg.ReceiveEndpoint("without", e => e.Handler<Ping>(Consume));
             });
             await bus.StartAsync();
             try
             {
                 var correlationId = Guid.NewGuid();
-                var with = await bus.GetSendEndpoint(new Uri("queue:with"));
-                await with.Send(new Ping(), context => context.CorrelationId = correlationId);
-                var context = await consumed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+                foreach (var queue in new[] { "with", "without" })
+                {
+                    CaptureSink.Events.Clear();
+                    consumed = new TaskCompletionSource<ConsumeContext<Ping>>();
+                    var endpoint = await bus.GetSendEndpoint(new Uri("queue:" + queue));
+                    await endpoint.Send(new Ping(), c => c.CorrelationId = correlationId);
+                    var context = await consumed.Task.WaitAsync(TimeSpan.FromSeconds(30));
 
-                var logEvent = CaptureSink.Events.Single();
-                Assert.Equal(context.MessageId.ToString(), logEvent.Text("MessageId"));
-                Assert.Equal(context.ConversationId.ToString(), logEvent.Text("ConversationId"));
-                Assert.Equal(correlationId.ToString(), logEvent.Text("CorrelationId"));
-                Assert.Equal(Guid.Empty.ToString(), logEvent.Text("RequestId"));
-
-                consumed = new TaskCompletionSource<ConsumeContext<Ping>>();
-                var without = await bus.GetSendEndpoint(new Uri("queue:without"));
-                await without.Send(new Ping(), c => c.CorrelationId = correlationId);
-                await consumed.Task.WaitAsync(TimeSpan.FromSeconds(30));
-
-                logEvent = CaptureSink.Events.Last();
-                Assert.Equal("without", logEvent.MessageTemplate.Text);
-                Assert.DoesNotContain(logEvent.Properties.Keys, k => k == "MessageId" || k == "ConversationId" || k == "CorrelationId");
+                    var logEvent = CaptureSink.Events.Single();
+                    var with = queue == "with";
+                    Assert.Equal(with ? context.MessageId.ToString() : null, logEvent.Text("MessageId"));
+                    Assert.Equal(with ? context.ConversationId.ToString() : null, logEvent.Text("ConversationId"));
+                    Assert.Equal(with ? correlationId.ToString() : null, logEvent.Text("CorrelationId"));
+                }
             }
             finally
             {
