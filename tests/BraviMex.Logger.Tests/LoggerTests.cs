@@ -76,15 +76,15 @@ namespace BraviMex.Logger.Tests
         {
             using (var logger = CaptureSink.CreateLogger())
             {
-                logger.Information("plain"); var line = Line();
+                logger.Information("plain"); var line = Line(); var fileName = Path.GetFileName(FilePath());
 
                 var logEvent = CaptureSink.Events.Single();
                 Assert.Equal(nameof(Stack_walk_gives_the_calling_method_and_thread), logEvent.Text("MethodName"));
                 Assert.Equal("LoggerTests.Stack_walk_gives_the_calling_method_and_thread", logEvent.Text("MethodNameWithDeclaringTypeName"));
                 Assert.Equal("BraviMex.Logger.Tests.LoggerTests.Stack_walk_gives_the_calling_method_and_thread", logEvent.Text("MethodNameWithDeclaringTypeFullName"));
                 Assert.Equal(Environment.CurrentManagedThreadId.ToString(), logEvent.Text("ThreadId"));
-                Assert.Equal(Path.GetFileName(FilePath()), logEvent.Text("FileName"));
-                Assert.EndsWith(Path.GetFileName(FilePath()), logEvent.Text("FilePath"));
+                Assert.Equal(fileName, logEvent.Text("FileName"));
+                Assert.EndsWith(fileName, logEvent.Text("FilePath"));
                 Assert.Equal(line.ToString(), logEvent.Text("FileLine"));
             }
         }
