@@ -37,7 +37,8 @@ namespace BraviMex.Logger.MassTransitEnricher
         private static SerilogEnricherData ExtractDataFromMessageContext(PipeContext pipe)
         {
             // Takes whatever context the innermost active SerilogEnricherFilter pushed.
-            MessageContext context = pipe?.GetPayload<MessageContext>();
+            MessageContext context = null;
+            pipe?.TryGetPayload(out context);
 
             if (context == null)
                 return null;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -6,8 +7,10 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using BraviMex.Logger.MassTransitEnricher;
 using BraviMex.Logger.MassTransitEnricher.Extensions;
+using GreenPipes;
 using MassTransit;
 using Microsoft.AspNetCore.Http;
+using Serilog.Debugging;
 using Xunit;
 
 namespace BraviMex.Logger.Tests
@@ -143,8 +146,16 @@ namespace BraviMex.Logger.Tests
                 consumed.SetResult(context);
                 return Task.CompletedTask;
             }
+            var selfLog = new List<string>();
+            SelfLog.Enable(message => selfLog.Add(message));
             var bus = Bus.Factory.CreateUsingInMemory(cfg =>
             {
+                // A send context carries no MessageContext payload: the enricher adds nothing there.
+                cfg.ConfigureSend(s =>
+                {
+                    s.AddSerilogEnricher();
+                    s.UseExecute(c => logger.Information("sending"));
+                });
                 cfg.ReceiveEndpoint("with", e =>
                 {
                     e.AddSerilogEnricher();
@@ -164,15 +175,18 @@ namespace BraviMex.Logger.Tests
                     await endpoint.Send(new Ping(), c => c.CorrelationId = correlationId);
                     var context = await consumed.Task.WaitAsync(TimeSpan.FromSeconds(30));
 
-                    var logEvent = CaptureSink.Events.Single();
+                    Assert.Null(CaptureSink.Events.Single(x => x.MessageTemplate.Text == "sending").Text("MessageId"));
+                    var logEvent = CaptureSink.Events.Single(x => x.MessageTemplate.Text == "consumed");
                     var with = queue == "with";
                     Assert.Equal(with ? context.MessageId.ToString() : null, logEvent.Text("MessageId"));
                     Assert.Equal(with ? context.ConversationId.ToString() : null, logEvent.Text("ConversationId"));
                     Assert.Equal(with ? correlationId.ToString() : null, logEvent.Text("CorrelationId"));
                 }
+                Assert.Empty(selfLog);
             }
             finally
             {
+                SelfLog.Disable();
                 await bus.StopAsync();
                 logger.Dispose();
             }
