@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using Serilog;
-using Serilog.Context;
 
 namespace BraviMex.Logger
 {

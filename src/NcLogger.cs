@@ -3,7 +3,6 @@ using System.IO;
 using Microsoft.Extensions.Configuration;
 using BraviMex.Logger.MassTransitEnricher.Extensions;
 using Serilog;
-using Serilog.Core;
 using Serilog.Events;
 
 namespace BraviMex.Logger

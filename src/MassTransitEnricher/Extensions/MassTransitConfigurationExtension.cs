@@ -1,6 +1,4 @@
 using GreenPipes;
-using MassTransit;
-using BraviMex.Logger.MassTransitEnricher;
 using Serilog;
 using Serilog.Configuration;
 using System;

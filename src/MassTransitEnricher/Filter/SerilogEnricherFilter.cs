@@ -4,7 +4,7 @@ using GreenPipes;
 namespace BraviMex.Logger.MassTransitEnricher.Filter
 {
     public class SerilogEnricherFilter<T> : IFilter<T>
-        where T : class, GreenPipes.PipeContext
+        where T : class, PipeContext
     {
         public void Probe(ProbeContext context)
         {
