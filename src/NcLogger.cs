@@ -35,13 +35,11 @@ namespace BraviMex.Logger
                 .AddEnvironmentVariables();
             var configuration = builder.Build();
 
-
-            var config = new LoggerValidation();
-
+            var validation = new LoggerValidation();
 
             // Must come before CreateLogger so that the enrichers never see a null validation.
-            EventTypeEnricher.SetValidation(config);
-            LoggerExtensions.SetValidation(config);
+            EventTypeEnricher.SetValidation(validation);
+            LoggerExtensions.SetValidation(validation);
 
             return new LoggerConfiguration().ReadFrom
                 .Configuration(configuration)
