@@ -22,11 +22,9 @@ namespace BraviMex.Logger.MassTransitEnricher
         {
             get
             {
-                var logicalContext = Data;
-
                 // Created lazily so that readers always get a stack, empty when nothing is pushed.
-                if (logicalContext.Value == null)
-                    logicalContext.Value = new LogicalContextData {Stack = ImmutableStack<T>.Empty};
+                if (Data.Value == null)
+                    Data.Value = new LogicalContextData {Stack = ImmutableStack<T>.Empty};
 
                 return Data.Value.Stack;
             }
